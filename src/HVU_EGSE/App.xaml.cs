@@ -1,0 +1,6 @@
+namespace HVU_EGSE {
+    using System.Windows;
+
+    public partial class App : System.Windows.Application {
+    }
+}
