@@ -20,7 +20,7 @@ using System.Data;
 using System.Reflection;   // get version
 using System.ComponentModel;
 
-using COMport;
+using Serialport;
 
 
 using OpenLayers.Base;
@@ -2008,18 +2008,13 @@ namespace SOLO_HVU_EGSE
             string E_caption = "";
             try
             {
-                if (this.MyCfgFile == null)
-                {
-                    this.MyCfgFile = new IniFile.CfgFile(this.ConfigFilename);
-                }
+                this.MyCfgFile = new IniFile.CfgFile(this.ConfigFilename);
 
-                this.cb_Avail_Units.Items.Clear();
                 E_caption = "AVAILABLE_MODELS";
                 this.cb_Avail_Units.ItemsSource = this.MyCfgFile.getCaptionNames(E_caption);
 
                 this.cb_Avail_Units.SelectedIndex = 0;
 
-                this.cb_Avail_EGSE.Items.Clear();
                 E_caption = "AVAILABLE_EGSES";
                 this.cb_Avail_EGSE.ItemsSource = this.MyCfgFile.getCaptionNames(E_caption);
                 this.cb_Avail_EGSE.SelectedIndex = 0;

@@ -119,7 +119,7 @@ namespace USB_DT9812
         /// adding the same handlers again, which would make every event fire more than once.
         /// Stop_System resets the flag when the device is disposed.
         /// </summary>
-        public bool InitAnalogInSubSystem(DataFlow Flow)// DataFlow.ContinuousData DataFlow.SingleValue
+        public bool InitAnalogInSubSystem(DataFlow Flow)// DataFlow.Continuous DataFlow.SingleValue
         {
             if (ainSS != null)
             {
@@ -146,7 +146,7 @@ namespace USB_DT9812
                     // In continuous mode AnIN_Continuous replaces this value with clockfreq.
                     ainSS.Clock.Frequency = 5000;
                     ainSS.DataFlow = Flow;
-                    if (Flow == DataFlow.ContinuousData)
+                    if (Flow == DataFlow.Continuous)
                     {
                         this.AnIN_Continuous();
                     }
@@ -384,7 +384,7 @@ namespace USB_DT9812
                 // This program works with Synchronous mode so all Data is interpreted as Volts
                 // Sychronous mode uses the AnalogInputchannel.Gain property instead of the VoltageRange
                 // Callback functions will receive double arrays with data in Voltage 
-                ainSS.DataFlow = DataFlow.ContinuousData;
+                ainSS.DataFlow = DataFlow.Continuous;
 
                 // Set up the Channel List.This sets up the Subsystem to acquire the maximum amount of channels 
                 // the subsystem is capable. 
