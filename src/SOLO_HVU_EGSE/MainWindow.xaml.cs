@@ -1430,11 +1430,11 @@ namespace SOLO_HVU_EGSE
                     }
 
                     double volts = dt9812_D1.ainSS.GetSingleValueAsVolts(0, gain);//channel:0-7
-                    rawValueTextBox0.Text = volts.ToString("0:0.00");
+                    rawValueTextBox0.Text = volts.ToString("0.00");
                     volts = dt9812_D1.ainSS.GetSingleValueAsVolts(1, gain);
-                    rawValueTextBox1.Text = volts.ToString("0:0.00");
+                    rawValueTextBox1.Text = volts.ToString("0.00");
                     volts = dt9812_D1.ainSS.GetSingleValueAsVolts(2, gain);
-                    rawValueTextBox2.Text = volts.ToString("0:0.00");
+                    rawValueTextBox2.Text = volts.ToString("0.00");
 
                     Writelogger(logtype.Info, "Analog Subsystem Single Value - Tested!");
                     return true;
