@@ -446,8 +446,6 @@ namespace OpenLayers.Base
 
     public class DigitalOutputSubsystem : SubsystemBase
     {
-        private int value;
-
         internal DigitalOutputSubsystem(Device device, int element) : base(device, element, 1, 0)
         {
         }
@@ -456,7 +454,6 @@ namespace OpenLayers.Base
         {
             if (value < 0 || value > 0xFF)
                 throw new OlException(value + " does not fit the 8-bit port");
-            this.value = value;
         }
     }
 
