@@ -85,6 +85,19 @@ namespace HVU_EGSE.Tests
             Assert.True(inRange("PSU2", "Output_Voltage", "VHV"));
             Assert.True(inRange("OC_THRESHOLD", "VAL_OC_V0", "OC_V0"));
             Assert.True(inRange("OC_THRESHOLD", "VAL_OC_V1", "OC_V1"));
+
+            // SCREEN and MCP setpoints at their limits, by WriteAnalogValConvertNew's formula, inside the board's +/-10 V
+            foreach (string model in cfg.getCaptionNames("AVAILABLE_MODELS"))
+                foreach (string egse in cfg.getCaptionNames("AVAILABLE_EGSES"))
+                    foreach (string range in new[] { "Screen", "MCP" })
+                        foreach (string limit in new[] { "_Min", "_Max" })
+                        {
+                            string ctrl = "CST_CTRL_" + range.ToUpper();
+                            double value = number("egse_allowed_range", "cst_" + range + limit);
+                            double volts = (value * number("UNIT_" + model, ctrl + "_FACTOR") + number("UNIT_" + model, ctrl + "_OFFSET")
+                                - number("EGSE_" + egse, "EGSE_" + ctrl + "_OFFSET")) / number("EGSE_" + egse, "EGSE_" + ctrl + "_FACTOR");
+                            Assert.InRange(volts, -10, 10);
+                        }
         }
     }
 }
