@@ -1556,6 +1556,11 @@ namespace SOLO_HVU_EGSE
             ApplyAnalogSettings();
         }
 
+        private void btn_InitAnalogSubsystem_Click(object sender, RoutedEventArgs e)
+        {
+            this.Test_AnalogSubsystem_SingleValue();
+        }
+
 
         private bool Start_Analog_Readout()
         {
