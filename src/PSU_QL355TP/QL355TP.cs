@@ -34,8 +34,8 @@ namespace PSU_QL355TP
 		/// </summary>
 		private int ResponseTimeout;
 		/// <summary>
-		/// While true, AddToCommandStack refuses new commands, so callers see false instead of
-		/// queueing behind a silent device.
+		/// While true, AddToCommandStack refuses new commands that await a reply, so callers see
+		/// false instead of queueing behind a silent device.
 		/// </summary>
 		private bool PSU_BUSY_Timeout;
 	
@@ -147,12 +147,13 @@ namespace PSU_QL355TP
 		}
 
 		/// <summary>
-		/// Returns false without queueing while the busy timeout is active; the caller must check
-		/// the result.
+		/// Returns false without queueing a command that awaits a reply while the busy timeout is
+		/// active; the caller must check the result. Commands without a reply, such as switching
+		/// the outputs off, are still queued.
 		/// </summary>
 		public bool AddToCommandStack(string ACommand, string AComment, bool hasResponse)
 		{
-			if (PSU_BUSY_Timeout == true)
+			if (PSU_BUSY_Timeout == true && hasResponse)
 				return false;
 			TPortCommand Pc = new TPortCommand();
 			Pc.command = ACommand;
@@ -614,14 +615,13 @@ namespace PSU_QL355TP
 						ReceiveStack.RemoveAt(0);
 					}
 					RxBuffer = "";
-					// Blocks further queueing until the busy timer or a later call clears the
-					// flag.
+					// Blocks further queueing until the busy timer or a reply clears the flag.
 					PSU_BUSY_Timeout = true;
 					StartBusyTimer();
 				}
-				// This runs on every call with a pending reply, including right after
-				// StartBusyTimer, so the busy flag is cleared again at once.
-				StopBusyTimer();
+				// A reply shows the device answers again, so the busy state ends.
+				if (RxBuffer.Length > 0)
+					StopBusyTimer();
 			}
 			if (RxBuffer.Length > 0 )
 			{
@@ -687,12 +687,12 @@ namespace PSU_QL355TP
 							else if (ReceiveStack[0].comment.StartsWith(cs_GET_Current_Trip_Setting))
 							{
 								Int32.TryParse(ReceiveStack[0].command.Substring(3, 1), out id);
-								// Skips the first four characters of the reply before storing the
-								// value.
-								index = 4;
+								// Skips the first four characters of the reply, or all of a shorter
+								// one, before storing the value.
+								index = Math.Min(4, RxBuffer.Length);
 									string substr = RxBuffer.Substring(index, RxBuffer.Length - index);
 									RxBuffer = RxBuffer.Remove(0);
-									status[id - 1].Current_Limit = substr;
+									status[id - 1].OverCurrent_Protection = substr;
 									if (GetReceiveStacksize() > 0)
 									{
 										ReceiveStack.RemoveAt(0);
@@ -702,7 +702,7 @@ namespace PSU_QL355TP
 							else if (ReceiveStack[0].comment.StartsWith(cs_GET_Voltage_Trip_Setting))
 							{
 								Int32.TryParse(ReceiveStack[0].command.Substring(3, 1), out id);
-								index = 4;
+								index = Math.Min(4, RxBuffer.Length);
 									string substr = RxBuffer.Substring(index, RxBuffer.Length - index);
 									RxBuffer = RxBuffer.Remove(0);
 									status[id - 1].OverVoltage_Protection = substr;
@@ -758,7 +758,7 @@ namespace PSU_QL355TP
 								{
 									Tripped = true;
 									TripFlags = val;
-									logger.Error(" " + Convert.ToString(id-1) + String.Format("Trip status detected at PSU channel {0}, Flags: 0x{1:x4} ", id-1, TripFlags));
+									logger.Error(" " + Convert.ToString(id) + String.Format("Trip status detected at PSU channel {0}, Flags: 0x{1:x4} ", id, TripFlags));
 								}
 
 									if (GetReceiveStacksize() > 0)
@@ -848,9 +848,9 @@ namespace PSU_QL355TP
 		
 		public void StartBusyTimer()
 		{
+			// The previous timer is stopped before a new timer and handler replace it.
+			StopBusyTimer();
 			PSU_BUSY_Timeout = true;
-			// Each call creates a new timer and new handler without stopping the previous one, so
-			// only the latest timer is reachable by StopBusyTimer.
 			BusyTimer = new DispatcherTimer();
 			BusyTimer.Tick += new EventHandler(BusyTimer_Tick);
 			BusyTimer.Interval = new TimeSpan(0, 0, 0, 1, 00); //seconds = 1	

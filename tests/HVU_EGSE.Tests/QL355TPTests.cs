@@ -47,11 +47,13 @@ namespace HVU_EGSE.Tests
             Reply("VP1 12.00");
             psu.GetStatus();
             Reply("16");
+            psu.Get_Voltage_Trip_Setting(2);
+            Reply("0");
 
             Assert.Equal("12.345V", psu.status[1].Output_Voltage);
             Assert.Equal("0.123A", psu.status[0].Output_Current);
             Assert.Equal("1", psu.status[1].Range);
-            Assert.Equal("0.500", psu.status[2].Current_Limit);
+            Assert.Equal("0.500", psu.status[2].OverCurrent_Protection);
             Assert.Equal("12.00", psu.status[0].OverVoltage_Protection);
             Assert.Equal("16", psu.status[0].StatusReg);
             Assert.Equal(0, psu.GetReceiveStacksize());
@@ -97,6 +99,10 @@ namespace HVU_EGSE.Tests
 
             psu.ParseResponse();
             Assert.Equal(0, psu.GetReceiveStacksize());
+
+            // Busy now: queries are refused, switching commands still go out.
+            Assert.False(psu.GetStatus());
+            Assert.True(psu.Set_OutputAll_ONOFF(QL355TP.OFF));
         }
     }
 }
