@@ -117,7 +117,8 @@ namespace USB_DT9812
         /// <summary>
         /// Event handlers are attached only once per device. The flag stops repeated calls from
         /// adding the same handlers again, which would make every event fire more than once.
-        /// Stop_System resets the flag when the device is disposed.
+        /// Stop_System resets the flag when the device is disposed, and SetAnalogInSubsystem when
+        /// it selects another subsystem.
         /// </summary>
         public bool InitAnalogInSubSystem(DataFlow Flow)// DataFlow.Continuous DataFlow.SingleValue
         {
@@ -148,7 +149,10 @@ namespace USB_DT9812
                     ainSS.DataFlow = Flow;
                     if (Flow == DataFlow.Continuous)
                     {
-                        this.AnIN_Continuous();
+                        if (this.AnIN_Continuous() == false)
+                        {
+                            return (false);
+                        }
                     }
                     else
                     {
@@ -224,7 +228,13 @@ namespace USB_DT9812
             try
             {
                 this.Stop_Analog_Readout();
-                ainSS = device.AnalogInputSubsystem(int_Subsystem);
+                AnalogInputSubsystem newSS = device.AnalogInputSubsystem(int_Subsystem);
+                // Another subsystem has none of the event handlers yet.
+                if (newSS != ainSS)
+                {
+                    B_AnalogIn_Handlers_Initialized = false;
+                }
+                ainSS = newSS;
                 logger.Info("Set Analog Input Subsystem:" + Convert.ToString(int_Subsystem) + "Success!");
 
                 this.GetDeviceInfoAnIn();
@@ -279,7 +289,11 @@ namespace USB_DT9812
             {
                 if (device != null)
                 {
-                    Stop_System();
+                    // The old device stays selected when it can't be stopped.
+                    if (Stop_System() == false)
+                    {
+                        return false;
+                    }
                 }
                 device = deviceMgr.GetDevice(str_brd);
                 logger.Info("Set USB Device:" + str_brd + " Success!");
@@ -715,7 +729,10 @@ namespace USB_DT9812
                     }
 
 
-                    this.AnIN_Continuous();
+                    if (this.AnIN_Continuous() == false)
+                    {
+                        return (false);
+                    }
 
                     ainSS.Start();
                     logger.Info("Continuous analog input acquisition started");

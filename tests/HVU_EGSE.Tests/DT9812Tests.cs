@@ -51,6 +51,16 @@ namespace HVU_EGSE.Tests
         }
 
         [Fact]
+        public void AnalogInputFailsWithAClockTheBoardCannotMake()
+        {
+            InitBoard();
+            board.clockfreq = 100000;
+
+            Assert.False(board.InitAnalogInSubSystem(DataFlow.Continuous));
+            Assert.False(board.Start_Analog_Readout());
+        }
+
+        [Fact]
         public void DigitalValueMinusOneIsNotWritten()
         {
             InitBoard();
