@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO.Ports;
 using System.Windows.Input;
 using System.Windows.Threading;
@@ -52,6 +53,7 @@ namespace Valsavel
         public void ParseResponse(string text)
         {
             int len = 0;
+            float value;
 
             RxBuffer += text;
  
@@ -71,9 +73,10 @@ namespace Valsavel
                     // 14 is the length of "HVU:SET_SCREEN"; everything after it is taken as the
                     // voltage text, e.g. "HVU:SET_SCREEN850" stores "850".
                     len = 14; // HVU:SET_SCREEN
-                    // A prefix with nothing after it is not parsed here; the catch-all below then
-                    // drops it.
-                    if (RxBuffer.Length > len)
+                    // A prefix followed by nothing or by no number is not parsed here; the catch-all
+                    // below then drops it. The number is read with '.' as decimal point, whatever
+                    // the culture.
+                    if (RxBuffer.Length > len && float.TryParse(RxBuffer.Substring(len), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value))
                     {
                         string remainingString = RxBuffer.Substring(len, RxBuffer.Length - len);
                         RxBuffer = RxBuffer.Remove(0);
@@ -82,23 +85,20 @@ namespace Valsavel
                         status.s_Setting_Screen = remainingString;
                         SerialPortBusy = false;
                         RxBuffer = "";
-                        // float.Parse uses the current culture and throws on empty or non-numeric
-                        // text; no handler here catches it, and the buffer is already cleared by
-                        // then.
-                        status.d_Setting_Screen = float.Parse(status.s_Setting_Screen);
+                        status.d_Setting_Screen = value;
 
 
                     }
                 }
 
-                // Runs even after the screen branch; that branch clears RxBuffer only when text
+                // Runs even after the screen branch; that branch clears RxBuffer only when a number
                 // follows the prefix, so a bare prefix falls through to the catch-all below.
                 if (RxBuffer.StartsWith("HVU:SET_MCP"))
                 {
                     logger.Info("Command Received from com0com: " + RxBuffer);
                     // 11 is the length of "HVU:SET_MCP", e.g. "HVU:SET_MCP1200" stores "1200".
                     len = 11; // HVU:SET_MCP
-                    if (RxBuffer.Length > len)
+                    if (RxBuffer.Length > len && float.TryParse(RxBuffer.Substring(len), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value))
                     {
                         string remainingString = RxBuffer.Substring(len, RxBuffer.Length - len);
                         RxBuffer = RxBuffer.Remove(0);
@@ -107,7 +107,7 @@ namespace Valsavel
                         status.s_Setting_MCP = remainingString;
                         SerialPortBusy = false;
                         RxBuffer = "";
-                        status.d_Setting_MCP = float.Parse(status.s_Setting_MCP);
+                        status.d_Setting_MCP = value;
                     }
                 }
                 // Any text still left, recognised or not, is copied to ReceivedString and

@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Threading;
 using Valsavel;
 using Xunit;
 
@@ -20,9 +22,27 @@ namespace HVU_EGSE.Tests
             Assert.Equal("", link.ReceivedString);
         }
 
+        [Fact]
+        public void DecimalPointIsReadWhateverTheCulture()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                link.ParseResponse("HVU:SET_MCP10.5");
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+
+            Assert.Equal(10.5, link.status.d_Setting_MCP);
+        }
+
         [Theory]
         [InlineData("HVU:SET_SCREEN")]
         [InlineData("HVU:SET_MCP")]
+        [InlineData("HVU:SET_SCREENabc")]
         [InlineData("HVU GET SCREENHK")]
         public void BarePrefixOrUnknownTextEndsInReceivedString(string text)
         {
