@@ -29,8 +29,9 @@ namespace Serialport
  
         /// <summary>
         /// Runs on a thread-pool thread. ReadLine blocks until "\r\n" arrives or 200 ms have
-        /// passed. DataReceived must be assigned before the port is opened, otherwise the call
-        /// throws, and that exception is logged and shown in a message box.
+        /// passed, and every line already received is handed on. DataReceived must be assigned
+        /// before the port is opened, otherwise the call throws, and that exception is logged and
+        /// shown in a message box.
         /// </summary>
         private void Receive(Object sender, SerialDataReceivedEventArgs e)
         {
@@ -38,8 +39,11 @@ namespace Serialport
             {
                 try
                 {
-                    string1 = _serialPort1.ReadLine();
-                    DataReceived(this, string1);
+                    do
+                    {
+                        string1 = _serialPort1.ReadLine();
+                        DataReceived(this, string1);
+                    } while (_serialPort1.IsOpen && _serialPort1.BytesToRead > 0);
 
                     // this is the caller function that has been set up where 
                     // this class is used
@@ -60,6 +64,9 @@ namespace Serialport
  
         public void InitSerialPort(string strPort)
         {
+            // A port from an earlier call is closed and released before it is replaced.
+            if (_serialPort1 != null)
+                _serialPort1.Dispose();
             _serialPort1 = new SerialPort();
             Open(strPort);
         }
