@@ -892,7 +892,7 @@ namespace SOLO_HVU_EGSE
         {
 
             // Sends the text unchanged plus CR, bypassing the PSU command stack.
-            if (ql355tp_D1.serialPortWrapper != null)
+            if (ql355tp_D1 != null && ql355tp_D1.serialPortWrapper != null)
             {
                 string Stxmit = this.tb_SerialtoSend.Text + "\r";
                 ql355tp_D1.serialPortWrapper.SerialPortWrite(Stxmit);
@@ -1223,15 +1223,15 @@ namespace SOLO_HVU_EGSE
             this.l_com0com_settingMCP.Content =  "MCP:" + this.Valsavel.status.s_Setting_MCP;
 
 
-            // Exact double comparison; a remote value has to match the goal exactly to count as in
-            // sync.
-            if (this.Valsavel.status.d_Setting_Screen != this.SETTING_SCREEN.GoalVal)
+            // Compared as float, the precision the goal is parsed with from the box, so a value
+            // that float can't hold exactly still counts as in sync once it is the goal.
+            if ((float)this.Valsavel.status.d_Setting_Screen != (float)this.SETTING_SCREEN.GoalVal)
             {
                 this.tb_SET_SCREEN.Text = this.Valsavel.status.d_Setting_Screen.ToString();
                 SetVoltageScreenDlg(this, true);
             }
 
-            if (this.Valsavel.status.d_Setting_MCP != this.SETTING_MCP.GoalVal)
+            if ((float)this.Valsavel.status.d_Setting_MCP != (float)this.SETTING_MCP.GoalVal)
             {
                 this.tb_SET_MCP.Text = this.Valsavel.status.d_Setting_MCP.ToString();
                 SetVoltageMCPDlg(this, true);
@@ -1268,10 +1268,15 @@ namespace SOLO_HVU_EGSE
         /// </summary>
         private void tb_SerialtoSend_Validate(object sender)
         {
+            if (ql355tp_D1 == null)
+            {
+                Writelogger(logtype.Error, "Serialport not initialzed");
+                return;
+            }
             try
             {
                 ql355tp_D1.AddToCommandStack(this.tb_SerialtoSend.Text + "\r", "", false);
-                this.tb_Rate.Foreground = new SolidColorBrush(System.Windows.Media.Colors.Black);
+                this.tb_SerialtoSend.Foreground = new SolidColorBrush(System.Windows.Media.Colors.Black);
             }
             catch (OlException ol)
             {
@@ -1481,7 +1486,10 @@ namespace SOLO_HVU_EGSE
 
                 this.dt9812_D1.clockfreq = clockFreqValue;
                 this.dt9812_D1.ContinuousReadout = this.cb_ContinuousReadout.IsChecked.Value;
-                this.dt9812_D1.AnIN_Continuous();
+                if (this.dt9812_D1.AnIN_Continuous() == false)
+                {
+                    return false;
+                }
                 this.txtBuffersCompleted.Text = dt9812_D1.BuffersCompleted.ToString();
 
 
@@ -2624,7 +2632,10 @@ namespace SOLO_HVU_EGSE
             {
                 double mval = (double)((value * model_factor + model_offset - EGSE_offset) / EGSE_factor);
 
-                dt9812_D1.SetAnalog(channel, mval);
+                if (dt9812_D1.SetAnalog(channel, mval) == false)
+                {
+                    return false;
+                }
 
                 logger.Info("Analog Value written:" + String.Format("{0:0.000}", mval) + " ->  " + Convert.ToString(value) + unit);
                 return true;
@@ -2640,7 +2651,10 @@ namespace SOLO_HVU_EGSE
         {
             try
             {
-                this.WriteAnalogValConvertNew(0, AValue, CST_CTRL_SCREEN_FACTOR, CST_CTRL_SCREEN_OFFSET, EGSE_CST_CTRL_SCREEN_FACTOR, EGSE_CST_CTRL_SCREEN_OFFSET, "V");
+                if (this.WriteAnalogValConvertNew(0, AValue, CST_CTRL_SCREEN_FACTOR, CST_CTRL_SCREEN_OFFSET, EGSE_CST_CTRL_SCREEN_FACTOR, EGSE_CST_CTRL_SCREEN_OFFSET, "V") == false)
+                {
+                    return false;
+                }
                 this.tb_SET_SCREEN.Foreground = new SolidColorBrush(System.Windows.Media.Colors.Black);
 
                 // ActualVal records the commanded value, not a measured one; the ramp steps and
@@ -2660,7 +2674,10 @@ namespace SOLO_HVU_EGSE
         {
             try
             {
-                this.WriteAnalogValConvertNew(1, AValue, CST_CTRL_MCP_FACTOR, CST_CTRL_MCP_OFFSET, EGSE_CST_CTRL_MCP_FACTOR, EGSE_CST_CTRL_MCP_OFFSET, "V");
+                if (this.WriteAnalogValConvertNew(1, AValue, CST_CTRL_MCP_FACTOR, CST_CTRL_MCP_OFFSET, EGSE_CST_CTRL_MCP_FACTOR, EGSE_CST_CTRL_MCP_OFFSET, "V") == false)
+                {
+                    return false;
+                }
                 this.tb_SET_MCP.Foreground = new SolidColorBrush(System.Windows.Media.Colors.Black);
                 this.SETTING_MCP.ActualVal = AValue;
 
@@ -2780,7 +2797,7 @@ namespace SOLO_HVU_EGSE
             {
                 SETTING_MCP.Active = true;
 
-                // float.Parse throws on bad text; there is no catch here.
+                // The dialog only closes with numbers in goal and ramp.
                 SETTING_MCP.GoalVal = float.Parse(dlg.s_Goal);
                 tb_SET_MCP.Text = SETTING_MCP.GoalVal.ToString();
 
@@ -2803,6 +2820,11 @@ namespace SOLO_HVU_EGSE
                     // written.
                     tb_SET_MCP.Text = SETTING_MCP.ActualVal.ToString();
                     SETTING_MCP.GoalVal = SETTING_MCP.ActualVal;
+                    // The remote copy follows, so the poll does not ask for the rejected value again.
+                    if (Valsavel != null)
+                    {
+                        this.Valsavel.status.d_Setting_MCP = SETTING_MCP.GoalVal;
+                    }
                     return false;
                 }
             }
@@ -2870,6 +2892,10 @@ namespace SOLO_HVU_EGSE
                     tb_SET_SCREEN.Foreground = new SolidColorBrush(System.Windows.Media.Colors.Black);
                     tb_SET_SCREEN.Text = SETTING_SCREEN.ActualVal.ToString();
                     SETTING_SCREEN.GoalVal = SETTING_SCREEN.ActualVal;
+                    if (Valsavel != null)
+                    {
+                        this.Valsavel.status.d_Setting_Screen = SETTING_SCREEN.GoalVal;
+                    }
 
                     return false;
                 }
@@ -2928,7 +2954,7 @@ namespace SOLO_HVU_EGSE
                     if (value < SETTING_SCREEN.ActualVal)
                     {
 
-                        SETTING_SCREEN.NextStep = value;
+                        SETTING_MCP.NextStep = value;
                         return true;
                     }
                     else
@@ -2995,7 +3021,11 @@ namespace SOLO_HVU_EGSE
             try
             {
                 double vhv = float.Parse(this.tb_Set_VHV.Text);
-                if((vhv >= cst_VHV_Min) && (vhv <= cst_VHV_Max))
+                if (ql355tp_D1 == null)
+                {
+                    Writelogger(logtype.Error, "PSU: Set VHV - device not initialized");
+                }
+                else if((vhv >= cst_VHV_Min) && (vhv <= cst_VHV_Max))
                 {
                     this.ql355tp_D1.SetVoltage(2, vhv.ToString());
                     tb_Set_VHV.Foreground = new SolidColorBrush(System.Windows.Media.Colors.Black);
@@ -3030,7 +3060,11 @@ namespace SOLO_HVU_EGSE
             {
 
                 double vop = float.Parse(this.tb_Set_VOP.Text);
-                if ((vop >= cst_VOP_Min) && (vop <= cst_VOP_Max))
+                if (ql355tp_D1 == null)
+                {
+                    Writelogger(logtype.Error, "PSU: Set VOP - device not initialized");
+                }
+                else if ((vop >= cst_VOP_Min) && (vop <= cst_VOP_Max))
                 {
                     this.ql355tp_D1.SetVoltage(1, vop.ToString());
                     tb_Set_VOP.Foreground = new SolidColorBrush(System.Windows.Media.Colors.Black);
@@ -3155,7 +3189,7 @@ namespace SOLO_HVU_EGSE
 
 
             //Initialize the PSU
-            this.PSU_Toggle_ComPort();
+            this.PSU_Open_ComPort_D1((string)this.cb_AvailableComports.SelectedItem);
 
             //PSU was initilaiized with default values from cfg file
             this.tb_SET_VHV_Validate(this);
@@ -3704,12 +3738,12 @@ namespace SOLO_HVU_EGSE
         }
 
         /// <summary>
-        /// Sends a fixed test line on the remote port. Valsavel is null until the port has been
+        /// Sends a fixed test line on the remote port. Nothing is sent before the port has been
         /// opened once.
         /// </summary>
         private void button3_Click_2(object sender, RoutedEventArgs e)
         {
-            if (this.Valsavel.ValsavelserialPortWrapper != null)
+            if (this.Valsavel != null && this.Valsavel.ValsavelserialPortWrapper != null)
             {
                 string Stxmit = "Hallo" + "\r";
                 this.Valsavel.ValsavelserialPortWrapper.SerialPortWrite(Stxmit);

@@ -28,9 +28,14 @@ namespace SO_EUI_HVU_EGSE.Dialogs {
 
         /// <summary>
         /// Only the goal and ramp are read back. s_Start keeps its preset value even if the Start
-        /// box was edited.
+        /// box was edited. The dialog stays open until goal and ramp are numbers.
         /// </summary>
         private void btnDialogOk_Click(object sender, RoutedEventArgs e) {
+            float value;
+            if (!float.TryParse(tb_Goal.Text, out value) || !float.TryParse(tb_Ramp.Text, out value)) {
+                MessageBox.Show("Goal and Ramp have to be numbers !", "Error");
+                return;
+            }
             s_Goal = tb_Goal.Text;
             s_Ramp = tb_Ramp.Text;
             this.DialogResult = true;
