@@ -842,7 +842,7 @@ namespace SOLO_HVU_EGSE
         {
             if ((string)Port_Open.Content == "Open Com Port")
             {
-                this.PSU_Open_ComPort_D1((string)this.cb_AvailableComports.SelectedItem); ;
+                this.PSU_Open_ComPort_D1((string)this.cb_AvailableComports.SelectedItem);
             }
             else
             {
@@ -2510,7 +2510,7 @@ namespace SOLO_HVU_EGSE
         private void Set_HVU_ON()
         {
             //Turn on power supply for HVU electronics
-            DIGOUT = (int)(DIGOUT | 0x03);
+            DIGOUT = DIGOUT | 0x03;
 
             dt9812_D1.WriteDigValue(DIGOUT);
             this.btn_HVU_PWR.Content = "SET HVU OFF";
@@ -2524,7 +2524,7 @@ namespace SOLO_HVU_EGSE
         private void Set_HVU_OFF()
         {
             //Turn off power supply for HVU electronics
-            DIGOUT = (int)(DIGOUT & 0xFC);
+            DIGOUT = DIGOUT & 0xFC;
 
             dt9812_D1.WriteDigValue(DIGOUT);
             this.btn_HVU_PWR.Content = "SET HVU ON";
@@ -2555,7 +2555,7 @@ namespace SOLO_HVU_EGSE
         private void Set_HVU_SAFE_ON()
         {
             //Switch on the relays to short MCP, SCREEN and KAP to ground and disable the power supply for 12 V
-            DIGOUT = (int)(DIGOUT | 0x04);
+            DIGOUT = DIGOUT | 0x04;
 
             dt9812_D1.WriteDigValue(DIGOUT);
             btn_HVU_SAFE.Content = "ARM HVU";
@@ -2572,7 +2572,7 @@ namespace SOLO_HVU_EGSE
         private void Set_HVU_SAFE_OFF()
         {
             //Switch off the relays to short MCP, SCREEN and KAP to ground and disable the power supply for 12 V
-            DIGOUT = (int)(DIGOUT & 0xFB);
+            DIGOUT = DIGOUT & 0xFB;
             dt9812_D1.WriteDigValue(DIGOUT);
             btn_HVU_SAFE.Content = "SET HVU SAFE";
             btn_HVU_SAFE.Background = new SolidColorBrush(System.Windows.Media.Colors.Yellow);
@@ -2630,7 +2630,7 @@ namespace SOLO_HVU_EGSE
 
             try
             {
-                double mval = (double)((value * model_factor + model_offset - EGSE_offset) / EGSE_factor);
+                double mval = (value * model_factor + model_offset - EGSE_offset) / EGSE_factor;
 
                 if (dt9812_D1.SetAnalog(channel, mval) == false)
                 {
@@ -2924,7 +2924,7 @@ namespace SOLO_HVU_EGSE
         {
             tb_SET_SCREEN_Validate(this);
             tb_SET_SCREEN.Foreground = new SolidColorBrush(System.Windows.Media.Colors.Black);
-            tb_SET_SCREEN.Text = tb_SET_SCREEN.Text = SETTING_SCREEN.ActualVal.ToString();
+            tb_SET_SCREEN.Text = SETTING_SCREEN.ActualVal.ToString();
         }
 
         private void tb_SET_SCREEN_TextChanged(object sender, TextChangedEventArgs e)
@@ -3664,7 +3664,7 @@ namespace SOLO_HVU_EGSE
         {
             tb_SET_MCP_Validate(this);
             tb_SET_MCP.Foreground = new SolidColorBrush(System.Windows.Media.Colors.Black);
-            tb_SET_MCP.Text = tb_SET_MCP.Text = SETTING_MCP.ActualVal.ToString();
+            tb_SET_MCP.Text = SETTING_MCP.ActualVal.ToString();
         }
 
 

@@ -62,7 +62,7 @@ namespace USB_DT9812
                 // gives (100 - 10) / 50 = 1.8 V. A factor of 0 gives infinity.
                 double conval = (value - offset) / factor;
                 aoutSS.SetSingleValueAsVolts(channel, conval);
-                logger.Info("Analog Value written:" + Convert.ToString(String.Format("{0:0.000}", conval)) + " ->  " + Convert.ToString(value) + unit);
+                logger.Info("Analog Value written:" + String.Format("{0:0.000}", conval) + " ->  " + Convert.ToString(value) + unit);
                 return true;
             }
             catch (OlException olx)
@@ -78,7 +78,7 @@ namespace USB_DT9812
             try
             {
                 aoutSS.SetSingleValueAsVolts(channel, value);
-                logger.Info("Analog Value written:" + Convert.ToString(String.Format("{0:0.00}", value)));
+                logger.Info("Analog Value written:" + String.Format("{0:0.00}", value));
                 return true;
             }
             catch (OlException olx)
@@ -406,7 +406,7 @@ namespace USB_DT9812
                 ainSS.VoltageRange = ainSS.SupportedVoltageRanges[0];
 
                 //   number of buffers in queue = numberOfBuffers - 1;
-                numberOfBuffers = Convert.ToInt32(8);
+                numberOfBuffers = 8;
 
                 //clear channel list first
                 ainSS.ChannelList.Clear();
@@ -423,7 +423,7 @@ namespace USB_DT9812
                     ChannelListEntry itemEntry =
                     new ChannelListEntry(ainSS.SupportedChannels.GetChannelInfo(
                     SubsystemType.AnalogInput, bdx));
-                    itemEntry.Gain = Convert.ToInt32(1);
+                    itemEntry.Gain = 1;
                     // this only adds the configuration state to the local list
                     // it does not load the subsystem's channel list
                     ainSS.ChannelList.Add(itemEntry);
@@ -439,7 +439,7 @@ namespace USB_DT9812
 
                 // create a number of buffers based on the data type and buffers
                 // will then be queued to subsystem asynchronously.
-                daqBuffers = new OlBuffer[Convert.ToInt32(numberOfBuffers)];
+                daqBuffers = new OlBuffer[numberOfBuffers];
                 for (int bdx = 0; bdx < numberOfBuffers; ++bdx)
                 {
                     // creating an OlBuffer automatically allocates the memory buffer and hooks
