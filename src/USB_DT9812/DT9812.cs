@@ -329,7 +329,6 @@ namespace USB_DT9812
             }
             catch (Exception ex)
             {
-                ex.Message.ToString();
                 logger.Error<Exception>(ex);
                 return false;
             }
@@ -621,10 +620,6 @@ namespace USB_DT9812
                         // completed buffer drops out of the queue and acquisition stops once the
                         // queue is empty.
                         ainSS.BufferQueue.QueueBuffer(bufferDone);
-                    }
-                    if (bufferDone.ValidSamples < 10)
-                    {
-                       int nn = bufferDone.ValidSamples;
                     }
                     int int_chn = 0;
                     double[] dbl_sum = new double[8];
