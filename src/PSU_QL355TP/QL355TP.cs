@@ -800,22 +800,22 @@ namespace PSU_QL355TP
 		/// </summary>
 		public void SetDefaultValues()
 		{
-			SetVoltage(1, DefaultValues[0].Output_Voltage);
-			SetCurrent_Limit(1, DefaultValues[0].Current_Limit);
-			SetOverVoltage_Protection(1, DefaultValues[0].OverVoltage_Protection);
-			SetOverCurrent_Protection(1, DefaultValues[0].OverCurrent_Protection);
-			Set_Range(1, DefaultValues[0].Range);
+			SetVoltage(UNIT1, DefaultValues[0].Output_Voltage);
+			SetCurrent_Limit(UNIT1, DefaultValues[0].Current_Limit);
+			SetOverVoltage_Protection(UNIT1, DefaultValues[0].OverVoltage_Protection);
+			SetOverCurrent_Protection(UNIT1, DefaultValues[0].OverCurrent_Protection);
+			Set_Range(UNIT1, DefaultValues[0].Range);
 
-			SetVoltage(2, DefaultValues[1].Output_Voltage);
-			SetCurrent_Limit(2, DefaultValues[1].Current_Limit);
-			SetOverVoltage_Protection(2, DefaultValues[1].OverVoltage_Protection);
-			SetOverCurrent_Protection(2, DefaultValues[1].OverCurrent_Protection);
-			Set_Range(2, DefaultValues[1].Range);
+			SetVoltage(UNIT2, DefaultValues[1].Output_Voltage);
+			SetCurrent_Limit(UNIT2, DefaultValues[1].Current_Limit);
+			SetOverVoltage_Protection(UNIT2, DefaultValues[1].OverVoltage_Protection);
+			SetOverCurrent_Protection(UNIT2, DefaultValues[1].OverCurrent_Protection);
+			Set_Range(UNIT2, DefaultValues[1].Range);
 
-			SetVoltage(3, DefaultValues[2].Output_Voltage);
-			SetCurrent_Limit(3, DefaultValues[2].Current_Limit);
-			SetOverVoltage_Protection(3, DefaultValues[2].OverVoltage_Protection);
-			SetOverCurrent_Protection(3, DefaultValues[2].OverCurrent_Protection);
+			SetVoltage(UNIT3, DefaultValues[2].Output_Voltage);
+			SetCurrent_Limit(UNIT3, DefaultValues[2].Current_Limit);
+			SetOverVoltage_Protection(UNIT3, DefaultValues[2].OverVoltage_Protection);
+			SetOverCurrent_Protection(UNIT3, DefaultValues[2].OverCurrent_Protection);
 			logger.Info("Set PSU to Default values");
 		}
 
@@ -824,13 +824,13 @@ namespace PSU_QL355TP
 		/// </summary>
 		public void GetHK1()
 		{
-			GetOutput_Voltage(1);
-			GetOutput_Voltage(2);
-			GetOutput_Current(1);
-			GetOutput_Current(2);
+			GetOutput_Voltage(UNIT1);
+			GetOutput_Voltage(UNIT2);
+			GetOutput_Current(UNIT1);
+			GetOutput_Current(UNIT2);
 			GetStatus();
-			GetLSRStatus(1);
-			GetLSRStatus(2);
+			GetLSRStatus(UNIT1);
+			GetLSRStatus(UNIT2);
 
 		}
 		/// <summary>
@@ -838,12 +838,12 @@ namespace PSU_QL355TP
 		/// </summary>
 		public void GetHK2()
 		{
-			Get_Voltage_Trip_Setting(1);
-			Get_Current_Trip_Setting(1);
-			Get_Voltage_Trip_Setting(2);
-			Get_Current_Trip_Setting(2);
-			Get_Range(1);
-			Get_Range(2);
+			Get_Voltage_Trip_Setting(UNIT1);
+			Get_Current_Trip_Setting(UNIT1);
+			Get_Voltage_Trip_Setting(UNIT2);
+			Get_Current_Trip_Setting(UNIT2);
+			Get_Range(UNIT1);
+			Get_Range(UNIT2);
 		}
 		
 		public void StartBusyTimer()

@@ -894,7 +894,7 @@ namespace SOLO_HVU_EGSE
             // Sends the text unchanged plus CR, bypassing the PSU command stack.
             if (ql355tp_D1 != null && ql355tp_D1.serialPortWrapper != null)
             {
-                string Stxmit = this.tb_SerialtoSend.Text + "\r";
+                string Stxmit = this.tb_SerialtoSend.Text + QL355TP.QL355TP_EOL;
                 ql355tp_D1.serialPortWrapper.SerialPortWrite(Stxmit);
             }
             else
@@ -1275,7 +1275,7 @@ namespace SOLO_HVU_EGSE
             }
             try
             {
-                ql355tp_D1.AddToCommandStack(this.tb_SerialtoSend.Text + "\r", "", false);
+                ql355tp_D1.AddToCommandStack(this.tb_SerialtoSend.Text + QL355TP.QL355TP_EOL, "", false);
                 this.tb_SerialtoSend.Foreground = new SolidColorBrush(System.Windows.Media.Colors.Black);
             }
             catch (OlException ol)
@@ -1639,7 +1639,7 @@ namespace SOLO_HVU_EGSE
             if (ql355tp_D1 != null)
             {
 
-                ql355tp_D1.Set_Output_ONOFF(3, true);
+                ql355tp_D1.Set_Output_ONOFF(QL355TP.UNIT3, QL355TP.ON);
                 this.btn_AuxOn.Content = "Aux Off";
                 this.label_VAux.Background = new SolidColorBrush(System.Windows.Media.Colors.LightGreen);
                 this.label_IAux.Background = new SolidColorBrush(System.Windows.Media.Colors.LightGreen);
@@ -1658,7 +1658,7 @@ namespace SOLO_HVU_EGSE
             if (ql355tp_D1 != null)
             {
 
-                ql355tp_D1.Set_Output_ONOFF(3, false);
+                ql355tp_D1.Set_Output_ONOFF(QL355TP.UNIT3, QL355TP.OFF);
                 this.btn_AuxOn.Content = "Aux On";
                 this.label_VAux.Background = new SolidColorBrush(System.Windows.Media.Colors.WhiteSmoke);
                 this.label_IAux.Background = new SolidColorBrush(System.Windows.Media.Colors.WhiteSmoke);
@@ -1689,9 +1689,9 @@ namespace SOLO_HVU_EGSE
 
                 // LSE 0 here and 255 at the end: the limit settings are off while the outputs come
                 // up and on again afterwards.
-                ql355tp_D1.Set_LSE(1, 0);
-                ql355tp_D1.Set_LSE(2, 0);
-                ql355tp_D1.Set_OutputAll_ONOFF(true);
+                ql355tp_D1.Set_LSE(QL355TP.UNIT1, 0);
+                ql355tp_D1.Set_LSE(QL355TP.UNIT2, 0);
+                ql355tp_D1.Set_OutputAll_ONOFF(QL355TP.ON);
 
                 //Temporarly disable OC on lse till all OV2 is up again
                 VAL_OC_V0 = 2;
@@ -1714,15 +1714,15 @@ namespace SOLO_HVU_EGSE
                 System.Threading.Thread.Sleep(2000);
                 VAL_OC_V0 = tmpvop_oc;
                 VAL_OC_V1 = tmpvhv_oc;
-                ql355tp_D1.SetCurrent_Limit(1, PSUDefaultValues[0].Current_Limit);
-                ql355tp_D1.SetCurrent_Limit(2, PSUDefaultValues[1].Current_Limit);
-                ql355tp_D1.SetOverCurrent_Protection(1, PSUDefaultValues[0].OverCurrent_Protection);
-                ql355tp_D1.SetOverCurrent_Protection(2, PSUDefaultValues[1].OverCurrent_Protection);
+                ql355tp_D1.SetCurrent_Limit(QL355TP.UNIT1, PSUDefaultValues[0].Current_Limit);
+                ql355tp_D1.SetCurrent_Limit(QL355TP.UNIT2, PSUDefaultValues[1].Current_Limit);
+                ql355tp_D1.SetOverCurrent_Protection(QL355TP.UNIT1, PSUDefaultValues[0].OverCurrent_Protection);
+                ql355tp_D1.SetOverCurrent_Protection(QL355TP.UNIT2, PSUDefaultValues[1].OverCurrent_Protection);
 
 
                 // Let OV2 and OV0 up again
-                ql355tp_D1.Set_LSE(1, 255);
-                ql355tp_D1.Set_LSE(2, 255);
+                ql355tp_D1.Set_LSE(QL355TP.UNIT1, 255);
+                ql355tp_D1.Set_LSE(QL355TP.UNIT2, 255);
                 ql355tp_D1.checkTrip = true;
             }
             else
@@ -1740,7 +1740,7 @@ namespace SOLO_HVU_EGSE
         {
             if (ql355tp_D1 != null)
             {
-                ql355tp_D1.Set_OutputAll_ONOFF(false);
+                ql355tp_D1.Set_OutputAll_ONOFF(QL355TP.OFF);
                 btn_AllOn.Content = "All On";
                 ql355tp_D1.Reset_Trip_Setting();
                 ql355tp_D1.SET_MODE("1");
@@ -3027,7 +3027,7 @@ namespace SOLO_HVU_EGSE
                 }
                 else if((vhv >= cst_VHV_Min) && (vhv <= cst_VHV_Max))
                 {
-                    this.ql355tp_D1.SetVoltage(2, vhv.ToString());
+                    this.ql355tp_D1.SetVoltage(QL355TP.UNIT2, vhv.ToString());
                     tb_Set_VHV.Foreground = new SolidColorBrush(System.Windows.Media.Colors.Black);
                 
                 }
@@ -3066,7 +3066,7 @@ namespace SOLO_HVU_EGSE
                 }
                 else if ((vop >= cst_VOP_Min) && (vop <= cst_VOP_Max))
                 {
-                    this.ql355tp_D1.SetVoltage(1, vop.ToString());
+                    this.ql355tp_D1.SetVoltage(QL355TP.UNIT1, vop.ToString());
                     tb_Set_VOP.Foreground = new SolidColorBrush(System.Windows.Media.Colors.Black);
 
                 }
