@@ -13,7 +13,7 @@ namespace Serialport
     public class SerialPortWrapper : IDisposable
     {
         static Logger logger = LogManager.GetCurrentClassLogger();
-        public string string1;
+        public string ReceivedLine;
        public delegate void DataReceivedDelegate(object sender, string text);
  
         // this is the function that has to be set up from outside to receive the read lines
@@ -41,8 +41,8 @@ namespace Serialport
                 {
                     do
                     {
-                        string1 = _serialPort1.ReadLine();
-                        DataReceived(this, string1);
+                        ReceivedLine = _serialPort1.ReadLine();
+                        DataReceived(this, ReceivedLine);
                     } while (_serialPort1.IsOpen && _serialPort1.BytesToRead > 0);
 
                     // this is the caller function that has been set up where 
@@ -56,7 +56,7 @@ namespace Serialport
             }
         }
  
-        private void DisplayText(string string1)
+        private void DisplayText(string text)
         {
         
  
@@ -114,14 +114,14 @@ namespace Serialport
         /// </summary>
         public void SerialPortWrite(string msg)
         {
-            byte[] cr = { 0X0A };
+            byte[] lf = { 0X0A };
 
             try
             {
                 if (_serialPort1 != null && _serialPort1.IsOpen)
                 {
                     _serialPort1.Write(msg);
-                    _serialPort1.Write(cr , 0, cr.Length);
+                    _serialPort1.Write(lf , 0, lf.Length);
                 }
                 else
                 { // do nothing
