@@ -781,7 +781,8 @@ namespace SOLO_HVU_EGSE
         {
             if (ql355tp_D1 != null)
             {
-                if (this.ql355tp_D1.serialPortWrapper._serialPort1.IsOpen == true)
+                // Init All makes the PSU object without a port, so there may be nothing to close.
+                if (this.ql355tp_D1.serialPortWrapper != null && this.ql355tp_D1.serialPortWrapper._serialPort1.IsOpen == true)
                 {
                     this.PSU_All_Off();
                     while (ql355tp_D1.GetCommandstacksize() > 0)
@@ -2410,7 +2411,7 @@ namespace SOLO_HVU_EGSE
                     if (this.ql355tp_D1 != null)
                     {
                         this.PSU_DefineDefaultValues();
-                        if (ql355tp_D1.serialPortWrapper._serialPort1.IsOpen == true)
+                        if (ql355tp_D1.serialPortWrapper != null && ql355tp_D1.serialPortWrapper._serialPort1.IsOpen == true)
                         {
                             PSU_All_Off();
                             ql355tp_D1.SetDefaultValues();
