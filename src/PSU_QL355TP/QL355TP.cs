@@ -967,7 +967,7 @@ namespace PSU_QL355TP
 				// Clears leftovers from the old port so they are not parsed as replies to new
 				// commands.
 				RxBuffer = "";
-				serialPortWrapper.InitSerialPort(Convert.ToString(strPort));
+				serialPortWrapper.InitSerialPort(strPort);
 
 				StartCMdTimer(); //start new timer
 				return true;

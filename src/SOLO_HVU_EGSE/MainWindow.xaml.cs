@@ -585,7 +585,7 @@ namespace SOLO_HVU_EGSE
             catch (OlException olEx)
             {
                 modeComboBox.SelectedIndex = 0;
-                MessageBox.Show(olEx.Message.ToString(), "Error");
+                MessageBox.Show(olEx.Message, "Error");
                 Writelogger(logtype.Error, "USB DT9812 - " + olEx.Message);
             }
         }
@@ -604,7 +604,7 @@ namespace SOLO_HVU_EGSE
             catch (OlException olEx)
             {
                 cboGate.SelectedIndex = 0;
-                MessageBox.Show(olEx.Message.ToString(), "Error");
+                MessageBox.Show(olEx.Message, "Error");
                 Writelogger(logtype.Error, "USB DT9812 - " + olEx.Message);
             }
         }
@@ -624,12 +624,12 @@ namespace SOLO_HVU_EGSE
             }
             catch (OlException ol)
             {
-                MessageBox.Show(ol.Message.ToString(), "Error");
+                MessageBox.Show(ol.Message, "Error");
                 Writelogger(logtype.Error, "USB DT9812 - " + ol.Message);
             }
             catch (System.FormatException err)
             {
-                MessageBox.Show(err.Message.ToString(), "Error");
+                MessageBox.Show(err.Message, "Error");
                 // Problem with the input, returning a flag value.
             }
         }
@@ -672,7 +672,7 @@ namespace SOLO_HVU_EGSE
             }
             catch (System.FormatException err)
             {
-                MessageBox.Show(err.Message.ToString(), "Error");
+                MessageBox.Show(err.Message, "Error");
                 Writelogger(logtype.Error, err.Message);
                 return -1;
             }
@@ -1281,7 +1281,7 @@ namespace SOLO_HVU_EGSE
             }
             catch (OlException ol)
             {
-                MessageBox.Show(ol.Message.ToString(), "Error");
+                MessageBox.Show(ol.Message, "Error");
                 Writelogger(logtype.Error, ol.Message);
             }
         }
@@ -2727,14 +2727,14 @@ namespace SOLO_HVU_EGSE
             }
             catch (System.FormatException err)
             {
-                MessageBox.Show(err.Message.ToString(), "Error");
+                MessageBox.Show(err.Message, "Error");
                 Writelogger(logtype.Error, "Set Screen Voltage " + err.Message);
                 return false;
                 // Problem with the input, returning a flag value.
             }
             catch (OlException ol)
             {
-                MessageBox.Show(ol.Message.ToString(), "Error");
+                MessageBox.Show(ol.Message, "Error");
                 Writelogger(logtype.Error, "Set Screen Voltage " + ol.Message);
                 return false;
             }
@@ -2749,7 +2749,7 @@ namespace SOLO_HVU_EGSE
             }
             catch (System.FormatException err)
             {
-                MessageBox.Show(err.Message.ToString(), "Error");
+                MessageBox.Show(err.Message, "Error");
                 return false;
             }
         }
@@ -2969,13 +2969,13 @@ namespace SOLO_HVU_EGSE
             }
             catch (OlException ol)
             {
-                MessageBox.Show(ol.Message.ToString(), "Error");
+                MessageBox.Show(ol.Message, "Error");
                 Writelogger(logtype.Error, "Set MCP Voltage " + ol.Message);
                 return false;
             }
             catch (System.FormatException err)
             {
-                MessageBox.Show(err.Message.ToString(), "Error");
+                MessageBox.Show(err.Message, "Error");
                 Statusbar_Textout(" Set MCP Voltage " + err.Message);
                 Writelogger(logtype.Error, "Set MCP Voltage " + err.Message);
                 return false;
@@ -2991,7 +2991,7 @@ namespace SOLO_HVU_EGSE
             }
             catch (System.FormatException err)
             {
-                MessageBox.Show(err.Message.ToString(), "Error");
+                MessageBox.Show(err.Message, "Error");
                 return false;
             }
 
@@ -3041,12 +3041,12 @@ namespace SOLO_HVU_EGSE
             }
             catch (OlException ol)
             {
-                MessageBox.Show(ol.Message.ToString(), "Error");
+                MessageBox.Show(ol.Message, "Error");
                 Writelogger(logtype.Error, "Set VHV Voltage " + ol.Message);
             }
             catch (System.FormatException err)
             {
-                MessageBox.Show(err.Message.ToString(), "Error");
+                MessageBox.Show(err.Message, "Error");
                 Statusbar_Textout(" Set VHV Voltage " + err.Message);
                 Writelogger(logtype.Error, "Set VHV Voltage " + err.Message);
                 // Problem with the input, returning a flag value.
@@ -3079,12 +3079,12 @@ namespace SOLO_HVU_EGSE
             }
             catch (OlException ol)
             {
-                MessageBox.Show(ol.Message.ToString(), "Error");
+                MessageBox.Show(ol.Message, "Error");
                 Writelogger(logtype.Error, "Set VOP Voltage " + ol.Message);
             }
             catch (System.FormatException err)
             {
-                MessageBox.Show(err.Message.ToString(), "Error");
+                MessageBox.Show(err.Message, "Error");
                 Statusbar_Textout(" Set VOP Voltage " + err.Message);
                 Writelogger(logtype.Error, "Set VOP Voltage " + err.Message);
                 // Problem with the input, returning a flag value.
@@ -3282,12 +3282,12 @@ namespace SOLO_HVU_EGSE
             }
             catch (OlException ol)
             {
-                MessageBox.Show(ol.Message.ToString(), "Error");
+                MessageBox.Show(ol.Message, "Error");
                 Writelogger(logtype.Error, "Set Overcurrent Setting for V0 " + ol.Message);
             }
             catch (System.FormatException err)
             {
-                MessageBox.Show(err.Message.ToString(), "Error");
+                MessageBox.Show(err.Message, "Error");
                 Writelogger(logtype.Error, "Set Overcurrent Setting for V0 " + err.Message);
             }
         }
@@ -3309,12 +3309,12 @@ namespace SOLO_HVU_EGSE
             }
             catch (OlException ol)
             {
-                MessageBox.Show(ol.Message.ToString(), "Error");
+                MessageBox.Show(ol.Message, "Error");
                 Writelogger(logtype.Error, "Set Overcurrent Setting for V1 " + ol.Message);
             }
             catch (System.FormatException err)
             {
-                MessageBox.Show(err.Message.ToString(), "Error");
+                MessageBox.Show(err.Message, "Error");
                 Writelogger(logtype.Error, "Set Overcurrent Setting for V1 " + err.Message);
             }
         }

@@ -373,7 +373,7 @@ namespace USB_DT9812
             }
             catch (OlException ex)
             {
-                logger.Error(ex.Message.ToString());
+                logger.Error(ex.Message);
                 return (false);
             }
         }

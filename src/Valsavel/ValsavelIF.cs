@@ -239,7 +239,7 @@ namespace Valsavel
                 // The handler is attached before InitSerialPort so data arriving right after
                 // opening reaches ParseResponse.
                 ValsavelserialPortWrapper.DataReceived += OnDataReceived;
-                ValsavelserialPortWrapper.InitSerialPort(Convert.ToString(strPort));
+                ValsavelserialPortWrapper.InitSerialPort(strPort);
                
 
 
