@@ -1429,7 +1429,7 @@ namespace SOLO_HVU_EGSE
 					
                     // If the board's maximum rate is under 5000 Hz, the clock frequency and
                     // samples per buffer are set to that maximum, rounded up.
-                    if (dt9812_D1.ainSS.Clock.MaxFrequency < 5000)
+                    if (dt9812_D1.ainSS.Clock.MaxFrequency < dt9812_D1.AIn_Default_Frequency)
                     {
                         clockFreqTextBox.Text = dt9812_D1.ainSS.Clock.MaxFrequency.ToString();
                         txtSamplesPerBuffer.Text = Math.Ceiling(dt9812_D1.ainSS.Clock.MaxFrequency).ToString();

@@ -145,7 +145,7 @@ namespace USB_DT9812
                     }
 
                     // In continuous mode AnIN_Continuous replaces this value with clockfreq.
-                    ainSS.Clock.Frequency = 5000;
+                    ainSS.Clock.Frequency = AIn_Default_Frequency;
                     ainSS.DataFlow = Flow;
                     if (Flow == DataFlow.Continuous)
                     {
