@@ -1502,8 +1502,7 @@ namespace SOLO_HVU_EGSE
             }
             catch (OlException olEx)
             {
-                string strErr = olEx.Message;
-                Writelogger(logtype.Error, strErr);
+                Writelogger(logtype.Error, olEx.Message);
                 return false;
             }
             catch (Exception EX)
@@ -2643,8 +2642,7 @@ namespace SOLO_HVU_EGSE
             }
             catch (OlException olEx)
             {
-                string strErr = olEx.Message;
-                logger.Error(strErr);
+                logger.Error(olEx.Message);
                 return false;
             }
         }

@@ -67,8 +67,7 @@ namespace USB_DT9812
             }
             catch (OlException olx)
             {
-                String description = olx.Message;
-                logger.Error(description);
+                logger.Error(olx.Message);
                 return false;
             }
         }
@@ -83,8 +82,7 @@ namespace USB_DT9812
             }
             catch (OlException olx)
             {
-                String description = olx.Message;
-                logger.Error(description);
+                logger.Error(olx.Message);
                 return false;
             }
         }
@@ -101,8 +99,7 @@ namespace USB_DT9812
                 }
                 catch (OlException olx)
                 {
-                    String description = olx.Message;
-                    logger.Error(description);
+                    logger.Error(olx.Message);
                     return (false);
                 }
 
@@ -164,8 +161,7 @@ namespace USB_DT9812
                 }
                 catch (OlException olx)
                 {
-                    String description = olx.Message;
-                    logger.Error(description);
+                    logger.Error(olx.Message);
                     return (false);
                 }
             }
@@ -243,8 +239,7 @@ namespace USB_DT9812
             }
             catch (OlException olx)
             {
-                String description = olx.Message;
-                logger.Error(description);
+                logger.Error(olx.Message);
                 return false;
             }
             catch (Exception ex)
@@ -265,8 +260,7 @@ namespace USB_DT9812
             }
             catch (OlException olx)
             {
-                String description = olx.Message;
-                logger.Error(description);
+                logger.Error(olx.Message);
                 return false;
 
             }
@@ -301,8 +295,7 @@ namespace USB_DT9812
             }
             catch (OlException olx)
             {
-                String description = olx.Message;
-                logger.Error(description);
+                logger.Error(olx.Message);
                 return false;
             }
             catch (Exception ex)
@@ -323,8 +316,7 @@ namespace USB_DT9812
             }
             catch (OlException olx)
             {
-                String description = olx.Message;
-                logger.Error(description);
+                logger.Error(olx.Message);
                 return false;
             }
             catch (Exception ex)
@@ -344,8 +336,7 @@ namespace USB_DT9812
             }
             catch (OlException olx)
             {
-                String description = olx.Message;
-                logger.Error(description);
+                logger.Error(olx.Message);
                 return false;
             }
             catch (Exception ex)
@@ -529,14 +520,12 @@ namespace USB_DT9812
                 }
                 catch (OlException olx)
                 {
-                    String description = olx.Message;
-                    logger.Error("USB DT9812 - " + description);
+                    logger.Error("USB DT9812 - " + olx.Message);
                     return false;
                 }
                 catch (Exception ex)
                 {
-                    String description = ex.Message;
-                    logger.Error(description);
+                    logger.Error(ex.Message);
                     return false;
                 }
             }
@@ -576,14 +565,12 @@ namespace USB_DT9812
                 }
                 catch (OlException olx)
                 {
-                    String description = olx.Message;
-                    logger.Error("USB DT9812 - " + description);
+                    logger.Error("USB DT9812 - " + olx.Message);
                     return (false);
                 }
                 catch (Exception ex)
                 {
-                    String description = ex.Message;
-                    logger.Error(description);
+                    logger.Error(ex.Message);
                     return (false);
                 }
             }
@@ -653,8 +640,7 @@ namespace USB_DT9812
             }
             catch (Exception Ex)
             {
-                String description = Ex.Message;
-                logger.Error(description);
+                logger.Error(Ex.Message);
             }
         }
         /// <summary>
@@ -675,8 +661,7 @@ namespace USB_DT9812
                     }
                     catch (OlException olx)
                     {
-                        String description = olx.Message;
-                        logger.Error(description);
+                        logger.Error(olx.Message);
                         return (false);
                     }
                 }
@@ -735,8 +720,7 @@ namespace USB_DT9812
                 }
                 catch (OlException olx)
                 {
-                    String description = olx.Message;
-                    logger.Error(description);
+                    logger.Error(olx.Message);
                     return (false);
                 }
                 catch (Exception ex)
@@ -790,8 +774,7 @@ namespace USB_DT9812
             }
             catch (OlException olx)
             {
-                String description = olx.Message;
-                logger.Error(description);
+                logger.Error(olx.Message);
                 return (false);
             }
         }
